@@ -1,5 +1,5 @@
 using HarmonyLib;
-using MiSideMultiplayer.API.SysaRel;
+using static MiSideMultiplayer.API.SysaRel;
 using MiSideMultiplayer.Runtime.Lobby;
 using System;
 using System.Collections.Generic;

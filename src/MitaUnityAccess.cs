@@ -1,5 +1,5 @@
 using Il2CppInterop.Runtime;
-using MiSideMultiplayer.API.SysaRel;
+using static MiSideMultiplayer.API.SysaRel;
 using UnityEngine;
 using UnityEngine.AI;
 

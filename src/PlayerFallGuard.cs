@@ -1,7 +1,7 @@
 using System;
 using Il2CppInterop.Runtime;
 using MiSideMultiplayer.API;
-using MiSideMultiplayer.API.SysaRel;
+using static MiSideMultiplayer.API.SysaRel;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

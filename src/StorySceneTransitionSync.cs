@@ -192,7 +192,7 @@ namespace MiSideMultiplayer
                 bool recoveryExpired = now >= _blackScreenRecoveryUntil;
                 // The coordinator releases its own loading screen. Never remove
                 // a shared overlay while that pipeline is still clearing it.
-                if (MultiplayerLoadingScene.State != MultiplayerLoadingScene.TransitionState.Hidden && !recoveryExpired)
+                if (MultiplayerLoadingScene.State != MultiplayerLoadingScene.LoadState.Idle && !recoveryExpired)
                 {
                     // Hold the release at least 0.25 s past the last frame the coordinated overlay
                     // was visible. After the window expires, the overlay no longer delays it.
@@ -280,7 +280,7 @@ namespace MiSideMultiplayer
                 _clientTransitionStartedAt = Time.unscaledTime;
                 // Coordinated means the loading overlay is already up for this same destination.
                 _clientTransitionCoordinated =
-                    MultiplayerLoadingScene.State != MultiplayerLoadingScene.TransitionState.Hidden &&
+                    MultiplayerLoadingScene.State != MultiplayerLoadingScene.LoadState.Idle &&
                     string.Equals(MultiplayerLoadingScene.TargetSceneName, message.sceneName, StringComparison.Ordinal);
                 _nextSceneFallbackAt = Time.unscaledTime + (_clientTransitionCoordinated
                     ? CoordinatedLoadFallbackDelay : StoryLoadFallbackDelay);
@@ -368,7 +368,7 @@ namespace MiSideMultiplayer
         private static bool IsCoordinatedTransitionPending()
         {
             return _clientTransitionCoordinated &&
-                   MultiplayerLoadingScene.State != MultiplayerLoadingScene.TransitionState.Hidden &&
+                   MultiplayerLoadingScene.State != MultiplayerLoadingScene.LoadState.Idle &&
                    string.Equals(MultiplayerLoadingScene.TargetSceneName, _lastClientTransitionScene, StringComparison.Ordinal);
         }
 

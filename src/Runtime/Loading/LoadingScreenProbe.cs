@@ -148,7 +148,7 @@ namespace MiSideMultiplayer.Runtime.Loading
             MultiplayerLoadingScene.LoadState state = MultiplayerLoadingScene.State;
             // Inactive means no multiplayer load is under way, so no dump is made and no state is
             // reset.
-            if (state == MultiplayerLoadingScene.LoadState.Inactive)
+            if (state == MultiplayerLoadingScene.LoadState.Idle)
             {
                 // Not a multiplayer scene load -- don't pollute the log every
                 // time the player hops between normal menu scenes.

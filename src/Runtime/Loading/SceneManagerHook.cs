@@ -376,7 +376,7 @@ internal static class SceneManagerHook
             return true;
         }
 
-        if (MultiplayerLoadingScene.State == MultiplayerLoadingScene.LoadState.None)
+        if (MultiplayerLoadingScene.State == MultiplayerLoadingScene.LoadState.Idle)
         {
             return true;
         }

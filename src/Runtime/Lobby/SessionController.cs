@@ -5,7 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
-using MiSideMultiplayer.API.SysaRel;
+using static MiSideMultiplayer.API.SysaRel;
 using UnityEngine;
 
 namespace MiSideMultiplayer.Runtime.Lobby

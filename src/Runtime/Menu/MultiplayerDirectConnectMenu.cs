@@ -167,7 +167,7 @@ namespace MiSideMultiplayer.Runtime.Menu
                 {
                     DiagnosticLog.Warning("MultiplayerDirectConnectMenu: transport never came up; giving up.");
                     MultiplayerConnectionErrorHandler.HandleRelayFailure(
-                        RelayFailureKind.TimedOut, cancelAttempt: true);
+                        RelayFailureKind.TimedOut, isDirectConnection: true);
                 }
             }
         }
@@ -359,7 +359,7 @@ namespace MiSideMultiplayer.Runtime.Menu
             {
                 DiagnosticLog.Warning("MultiplayerDirectConnectMenu: connect request rejected.");
                 MultiplayerConnectionErrorHandler.HandleRelayFailure(
-                    RelayFailureKind.ConnectionError, cancelAttempt: true);
+                    RelayFailureKind.ConnectionError, isDirectConnection: true);
                 return;
             }
 

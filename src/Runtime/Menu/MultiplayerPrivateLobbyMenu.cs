@@ -202,7 +202,7 @@ internal static class MultiplayerPrivateLobbyMenu
             _pendingJoin = null;
             if (pending.Stage == PendingJoinStage.ResolvingCode)
             {
-                MultiplayerConnectionErrorHandler.HandleRelayFailure(RelayFailureKind.TimedOut, includeRestartGuidance: false);
+                MultiplayerConnectionErrorHandler.HandleRelayFailure(RelayFailureKind.TimedOut, isDirectConnection: false);
             }
             else
             {
@@ -268,7 +268,7 @@ internal static class MultiplayerPrivateLobbyMenu
         if (!MiSideMultiplayerPlugin.ConnectToCentralAt(endpoint, pending.RoomId, false))
         {
             _pendingJoin = null;
-            MultiplayerConnectionErrorHandler.HandleRelayFailure(RelayFailureKind.ConnectionError, includeRestartGuidance: false);
+            MultiplayerConnectionErrorHandler.HandleRelayFailure(RelayFailureKind.ConnectionError, isDirectConnection: false);
         }
     }
 
@@ -437,7 +437,7 @@ internal static class MultiplayerPrivateLobbyMenu
         if (!MiSideMultiplayerPlugin.ConnectToCentral("default"))
         {
             DiagnosticLog.Warning("MultiplayerPrivateLobbyMenu: ConnectTo failed.");
-            MultiplayerConnectionErrorHandler.HandleRelayFailure(RelayFailureKind.ConnectionError, includeRestartGuidance: false);
+            MultiplayerConnectionErrorHandler.HandleRelayFailure(RelayFailureKind.ConnectionError, isDirectConnection: false);
             return;
         }
         _pendingJoin = new PendingJoin
