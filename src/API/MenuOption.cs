@@ -26,8 +26,8 @@ namespace MiSideMultiplayer.API
         // Property to get or set the text of the menu option
         public string Text
         {
-            get => OptionObject.GetComponentInChildren<Text>().text;
-            set => OptionObject.GetComponentInChildren<Text>().text = value;
+            get => OptionObject.GetComponentInChildren<Text>(true).text;
+            set => OptionObject.GetComponentInChildren<Text>(true).text = value;
         }
 
         public Text TextComponent => OptionObject.GetComponentInChildren<Text>();

@@ -3,11 +3,11 @@ using MiSideMultiplayer.API.Factories;
 
 namespace MiSideMultiplayer.API
 {
-    // Adds the "Location Multiplayer Settings" submenu to "Location MainOptions",
+    // Adds the "Location MainOptions Multiplayer" submenu to "Location MainOptions",
     // then fires the InitializedEvent.
     internal static class MultiplayerMenuBootstrap
     {
-        internal const string PageName = "Location Multiplayer Settings";
+        internal const string PageName = "Location MainOptions Multiplayer";
         internal const string PageTitle = "MULTIPLAYER SETTINGS";
         internal const string ButtonLabel = "MULTIPLAYER SETTINGS";
 
@@ -24,7 +24,7 @@ namespace MiSideMultiplayer.API
                 return;
             }
 
-            // Build our "Location Multiplayer Settings" page
+            // Build our "Location MainOptions Multiplayer" page
             var multiplayerPage = MenuManager.Instance.Find(PageName);
             // Reusing an existing page and option keeps repeated calls from adding duplicates.
             if (multiplayerPage == null)

@@ -179,9 +179,9 @@ namespace MiSideMultiplayer.Runtime.Menu
                 CanvasGroupFader fader = scrollView.GetComponent<CanvasGroupFader>();
                 if (fader == null) fader = scrollView.AddComponent<CanvasGroupFader>();
                 fader.FadeDuration = FadeDuration;
-                // Starts hidden (visibleOnLoad: false); visibility then follows the registration
+                // Starts hidden (startVisible: false); visibility then follows the registration
                 // with MenuLocationActiveFadePatch below.
-                fader.Initialize(group, visibleOnLoad: false);
+                fader.Initialize(group, startVisible: false);
 
                 MenuLocationActiveFadePatch.Register(location, fader);
                 DiagnosticLog.Info("MultiplayerAuthorMenu: attached CanvasGroupFader, registered with MenuLocationActiveFadePatch.");

@@ -205,7 +205,7 @@ namespace MiSideMultiplayer.Runtime.Menu
                     fader = optionObject.AddComponent<CanvasGroupFader>();
 
                 fader.FadeDuration = FadeDuration;
-                fader.Initialize(cg, snapHidden: false);
+                fader.Initialize(cg, startVisible: false);
 
                 DiagnosticLog.Info("MultiplayerMenu: BACK fader attached (starts hidden).");
                 return fader;

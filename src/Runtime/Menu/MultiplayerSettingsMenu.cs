@@ -15,8 +15,7 @@ namespace MiSideMultiplayer.Runtime.Menu
         private const float BackY = -650f;
 
         /// <summary>
-        /// Lives from a successful Build until BACK is clicked. Tick and DrawGui do nothing while
-        /// it is null.
+        /// Lives from a successful Build on. Tick and DrawGui do nothing while it is null.
         /// </summary>
         private static MultiplayerSettingsController _controller;
 
@@ -65,10 +64,9 @@ namespace MiSideMultiplayer.Runtime.Menu
                         .SetNextLocation(homeMenu)
                         .SetOnClick(() =>
                         {
-                            // Dispose the controller when leaving the page.
+                            // Leaving the page commits an edit in progress; the controller and its rows
+                            // stay for the next visit, as the page is never built again.
                             try { _controller?.Dispose(); } catch { }
-                            // Cleared even when Dispose throws.
-                            _controller = null;
                         })
                         .Build();
 

@@ -34,8 +34,7 @@ namespace MiSideMultiplayer.Runtime.Settings
             if (_rowDisplayName != null && _rowDisplayName.OptionObject != null)
                 return;
 
-            // Config is read only when rows are built. Later opens show the cached values, and
-            // after Dispose the next Populate re-reads them.
+            // Config is read only when rows are built. Later opens show the cached values.
             LoadFromConfig();
 
             // Any row can be null if its construction throws. Refresh and navigation code skip
@@ -273,12 +272,10 @@ namespace MiSideMultiplayer.Runtime.Settings
 
         public void Dispose()
         {
-            // Closing mid-edit keeps and saves what was typed.
+            // Closing mid-edit keeps and saves what was typed. The rows stay, so they still
+            // work when the page is opened again.
             if (_editingKey != null) CommitEdit();
             _page = null;
-            _rowDisplayName = null;
-            _rowPlayerId = null;
-            _rowDebug = null;
         }
 
         // ── state ──

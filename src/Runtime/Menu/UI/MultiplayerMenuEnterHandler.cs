@@ -45,7 +45,7 @@ namespace MiSideMultiplayer.Runtime.Menu.UI
             MultiplayerMenu.TickLogin(Time.deltaTime);
 
             // Only respond when idle; fading/error states are handled by their own callbacks.
-            if (MultiplayerMenu.CurrentState != LoginState.Idle)
+            if (MultiplayerMenu.CurrentState != MultiplayerMenu.LoginState.NotLoggedIn)
                 return;
 
             if (!gameObject.activeInHierarchy)
@@ -57,14 +57,12 @@ namespace MiSideMultiplayer.Runtime.Menu.UI
                 try
                 {
                     // If the field read throws, the parent is treated as active.
-                    parentActive = API.SysaRel.Fields.ReadBool(_parentLocation, "active", false);
+                    parentActive = API.SysaRel.Fields.ReadBool(_parentLocation, "active", gameObject.activeInHierarchy);
                 }
                 catch
                 {
                     parentActive = true;
                 }
-                if (!parentActive)
-                    parentActive = gameObject.activeInHierarchy;
                 if (!parentActive)
                     return;
             }
