@@ -54,7 +54,7 @@ namespace MiSideMultiplayer.Runtime.Login
             catch (Exception ex)
             {
                 string error =
-                    $"Version server {VersionServerHost}:{VersionServerPort} failed: {ex.GetType().Name}: {ex.Message}";
+                    $"Version server {MiSideMultiplayerPlugin.GetCentralHost(VersionServerHost)}:{VersionServerPort} failed: {ex.GetType().Name}: {ex.Message}";
                 return new VersionCheckResult { Available = false, Matches = false, Error = error };
             }
         }
@@ -66,7 +66,7 @@ namespace MiSideMultiplayer.Runtime.Login
             using (var client = new TcpClient())
             {
                 client.NoDelay = true;
-                Task connectTask = client.ConnectAsync(VersionServerHost, VersionServerPort);
+                Task connectTask = client.ConnectAsync(MiSideMultiplayerPlugin.GetCentralHost(VersionServerHost), VersionServerPort);
                 if (!connectTask.Wait(ConnectTimeoutMs))
                 {
                     throw new TimeoutException("TCP connect timed out.");
