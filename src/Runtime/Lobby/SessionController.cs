@@ -197,7 +197,7 @@ namespace MiSideMultiplayer.Runtime.Lobby
                     {
                         sceneName = selectedScene,
                         startedByPlayerId = localPlayerId,
-                        expectedPlayerCount = 0,
+                        expectedPlayerCount = players.Count,
                     });
                 }
                 else
@@ -268,7 +268,7 @@ namespace MiSideMultiplayer.Runtime.Lobby
             {
                 sceneName = selectedScene,
                 startedByPlayerId = localPlayerId,
-                expectedPlayerCount = 0,
+                expectedPlayerCount = players.Count,
             });
 
             // A single packet can be dropped, leaving the joiner stuck on its
