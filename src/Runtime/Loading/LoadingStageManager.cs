@@ -180,6 +180,10 @@ namespace MiSideMultiplayer.Runtime.Loading
         /// pipeline is complete.</summary>
         public void OnDone()
         {
+            // The host's done also ends a client's last stage, which would otherwise keep
+            // resending its ready.
+            if (!_localIsHost) _pipeline = null;
+
             // Done arrives up to five times, and the host also completes locally. Only the first
             // call releases the scene-load gates; repeats only re-check the overlay.
             if (!PipelineCompleted)
