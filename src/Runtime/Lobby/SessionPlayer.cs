@@ -31,12 +31,15 @@ namespace MiSideMultiplayer.Runtime.Lobby
             lastSeenUtc    = NowUtcSeconds();
         }
 
+        private static readonly DateTime ClockStartUtc = DateTime.UtcNow;
+
         /// <summary>
-        /// Seconds since the Unix epoch in UTC, narrowed to float.
+        /// Seconds since this clock started, in UTC, narrowed to float. Counting from a recent
+        /// start keeps the float's sub-second steps (epoch seconds step by 128 s as a float).
         /// </summary>
         public static float NowUtcSeconds()
         {
-            return (float)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
+            return (float)(DateTime.UtcNow - ClockStartUtc).TotalSeconds;
         }
     }
 }
