@@ -52,9 +52,8 @@ namespace StandIn.Host
             GameObject ui = Make("Interface", root.transform, typeof(RectTransform), typeof(Canvas));
             GameObject hint = Make("HintScreen", ui.transform, typeof(RectTransform), typeof(Animator));
             hint.GetComponent<Animator>().AddParameter("Hide", AnimatorControllerParameterType.Bool);
+            // The game's own hint (empty until it has one); the notifications show clones of it.
             Make("Text", hint.transform, typeof(RectTransform), typeof(Text));
-            // A template: the notifications show clones of it.
-            hint.SetActive(false);
             Make("BlackScreen", ui.transform, typeof(RectTransform), typeof(BlackScreen));
             GameObject fastMenu = Make("FastMenu(Clone)", ui.transform, typeof(RectTransform));
             fastMenu.SetActive(false);
