@@ -110,7 +110,10 @@ namespace MiSideMultiplayer.Runtime.Menu
             // component at the picker, so stripping it here would leave nothing to retarget.
             _rowScene = BuildRow(menu, "SCENE: PROLOGUE", OnSceneClicked, true);
             _rowAction = BuildRow(menu, "READY UP!", OnActionClicked);
-            _rowExit = BuildRow(menu, "LEAVE LOBBY", OnExitClicked);
+            // The exit row keeps its MenuNextLocation disabled: NavigateToExitTarget enables it,
+            // points it at the exit target and clicks it.
+            _rowExit = BuildRow(menu, "LEAVE LOBBY", OnExitClicked, true);
+            if (_rowExit != null) _rowExit.OptionObject.GetComponent<MenuNextLocation>().enabled = false;
 
             EnsureScenePickerBuilt();
 
@@ -659,6 +662,7 @@ namespace MiSideMultiplayer.Runtime.Menu
                         next.nextLocation = _exitTarget.MenuObject;
                         next.enabled = true;
                         next.Click();
+                        next.enabled = false;
                     }
                 }
             }
