@@ -7,11 +7,15 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
-/// <summary>The menu controller on the object tagged "World"; opens firstLocation at Start.</summary>
+/// <summary>
+/// The menu controller on the object tagged "World"; opens firstLocation at Start. A page change
+/// starts the page transition, so a second OpenNextLocation in the same frame is ignored.
+/// </summary>
 public class Menu : MonoBehaviour
 {
     public GameObject firstLocation;
     public GameObject locationNow;
+    public int transitionFrame = -1;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
@@ -22,6 +26,8 @@ public class Menu : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OpenNextLocation(GameObject objectLocation)
     {
+        if (transitionFrame == Time.frameCount) return;
+        transitionFrame = Time.frameCount;
         if (locationNow != null && locationNow != objectLocation)
         {
             MenuLocation previous = locationNow.GetComponent<MenuLocation>();

@@ -74,9 +74,8 @@ namespace StandIn.Host
                     {
                         Console.WriteLine("> error: " + ex.Message);
                     }
-                    continue;
                 }
-                if (_inputClosed && Commands.IsEmpty && Time.unscaledTime >= waitUntil) break;
+                else if (_inputClosed && Commands.IsEmpty && Time.unscaledTime >= waitUntil) break;
 
                 Engine.Step(dt);
                 next += dt;
@@ -269,11 +268,25 @@ namespace StandIn.Host
                 Console.WriteLine("page '" + page.name + "'" + (title != null ? " — " + Plain(title.GetComponent<Text>()?.text) : ""));
                 foreach (Transform child in Enumerable.Range(0, page.transform.childCount).Select(page.transform.GetChild).OrderByDescending((Transform c) => c.localPosition.y))
                 {
-                    if (child == title || !child.gameObject.activeInHierarchy) continue;
-                    string text = string.Join(" | ", child.GetComponentsInChildren<Text>().Where(x => x.color.a > 0.05f).Select(x => Plain(x.text)).Where(x => x.Length > 0));
-                    if (text.Length > 0) Console.WriteLine("  [" + text + "]" + (child.GetComponent<ButtonMouseClick>() != null ? "" : " (text)"));
+                    if (child != title) PrintEntry(child);
+                    else foreach (Transform inTitle in child) PrintEntry(inTitle);
                 }
             }
+        }
+
+        /// <summary>An option as "[its texts]", a text as "(text)"; hidden ones are left out.</summary>
+        private static void PrintEntry(Transform t)
+        {
+            if (!t.gameObject.activeInHierarchy) return;
+            if (t.GetComponent<ButtonMouseClick>() != null || t.GetComponent<Button>() != null)
+            {
+                string text = string.Join(" | ", t.GetComponentsInChildren<Text>().Where(x => x.color.a > 0.05f).Select(x => Plain(x.text)).Where(x => x.Length > 0));
+                if (text.Length > 0) Console.WriteLine("  [" + text + "]");
+                return;
+            }
+            Text own = t.GetComponent<Text>();
+            if (own != null && own.color.a > 0.05f && Plain(own.text).Length > 0) Console.WriteLine("  (" + Plain(own.text) + ")");
+            foreach (Transform child in t) PrintEntry(child);
         }
 
         private static void PrintScreen()

@@ -18,6 +18,9 @@ namespace StandIn.Servers
             public string RoomId;
             public string PlayerId;
             public string DisplayName;
+            // Registered its room: its leaving is the host leaving, even after it unregistered
+            // (a host delists its lobby just before it leaves).
+            public bool Hosted;
         }
 
         private sealed class Registration
@@ -197,6 +200,7 @@ namespace StandIn.Servers
                         Visibility = visibility
                     };
                     _started.Remove(roomId);
+                    member.Hosted = true;
                 }
             }
             Log("register room=" + roomId + " by " + member.PlayerId + " visibility=" + visibility +
@@ -290,7 +294,7 @@ namespace StandIn.Servers
                     _rooms.Remove(member.RoomId);
                     _started.Remove(member.RoomId);
                 }
-                wasHost = _registrations.TryGetValue(member.RoomId, out Registration reg) && reg.Host == member;
+                wasHost = member.Hosted;
                 // Registrations die with their host's connection.
                 foreach (string roomId in _registrations.Where(p => p.Value.Host == member).Select(p => p.Key).ToList())
                 {
