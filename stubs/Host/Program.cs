@@ -24,7 +24,7 @@ namespace StandIn.Host
         private const string Help =
             "commands: click <text> | key <KeyCode> | type <text> | wait <seconds> | page | screen | tree [path]\n" +
             "          move <x> <y> <z> | look <x> <y> <z> | active <path> on|off | call <path> <Component>.<Method> [args]\n" +
-            "          set <path> <Component>.<field> <value> | scene <name> | help | quit";
+            "          set|get <path> <Component>.<field> [value] | where <path> | scene <name> | help | quit";
 
         private static readonly ConcurrentQueue<string> Commands = new ConcurrentQueue<string>();
         private static bool _inputClosed;
@@ -169,8 +169,13 @@ namespace StandIn.Host
                 case "call":
                     Call(Find(words[1]), words[2], words.Skip(3).ToArray());
                     return 0;
+                case "where":
+                    Transform at = Find(words[1]).transform;
+                    Console.WriteLine("> " + words[1] + " at " + at.position.ToString("F2") + " facing " + at.eulerAngles.ToString("F0"));
+                    return 0;
                 case "set":
-                    Set(Find(words[1]), words[2], words[3]);
+                case "get":
+                    Member(Find(words[1]), words[2], words[0] == "set" ? words[3] : null);
                     return 0;
                 case "scene":
                     SceneManager.LoadScene(rest);
@@ -338,21 +343,23 @@ namespace StandIn.Host
             Console.WriteLine("> " + member + (result != null ? " = " + result : " done"));
         }
 
-        /// <summary>Sets Component.member (a field or property) on the object.</summary>
-        private static void Set(GameObject target, string member, string value)
+        /// <summary>Reads, or sets when a value is given, Component.member (a field or property).</summary>
+        private static void Member(GameObject target, string member, string value)
         {
             int dot = member.LastIndexOf('.');
             Component component = target.GetComponent(member.Substring(0, dot)) ?? throw new ArgumentException("no " + member.Substring(0, dot) + " on " + target.name);
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
             string name = member.Substring(dot + 1);
             FieldInfo field = component.GetType().GetField(name, flags);
-            if (field != null) field.SetValue(component, value == "null" ? null : Convert(value, field.FieldType));
-            else
+            PropertyInfo property = field == null ? component.GetType().GetProperty(name, flags) ?? throw new ArgumentException("no " + name) : null;
+            Type type = field?.FieldType ?? property.PropertyType;
+            if (value != null)
             {
-                PropertyInfo property = component.GetType().GetProperty(name, flags) ?? throw new ArgumentException("no " + name);
-                property.SetValue(component, value == "null" ? null : Convert(value, property.PropertyType));
+                object converted = value == "null" ? null : Convert(value, type);
+                if (field != null) field.SetValue(component, converted);
+                else property.SetValue(component, converted);
             }
-            Console.WriteLine("> " + member + " = " + value);
+            Console.WriteLine("> " + member + " = " + (field != null ? field.GetValue(component) : property.GetValue(component)));
         }
 
         private static object Convert(string text, Type type)
