@@ -296,7 +296,7 @@ namespace StandIn.Host
 
         private static void PrintScreen()
         {
-            Console.WriteLine("scene '" + SceneManager.GetActiveScene().name + "'");
+            Console.WriteLine("scene '" + SceneManager.GetActiveScene().name + "' time " + Time.time.ToString("F1", CultureInfo.InvariantCulture) + " timeScale " + Time.timeScale.ToString(CultureInfo.InvariantCulture));
             foreach (string text in GUI.DrawnTexts) Console.WriteLine("  gui: " + Plain(text));
             foreach (Text text in UnityEngine.Object.FindObjectsOfType<Text>())
             {
