@@ -303,6 +303,8 @@ namespace StandIn.Servers
                 }
             }
             Log((wasHost ? "host left" : "leave") + " room=" + member.RoomId + " player=" + member.PlayerId);
+            // A relay going down tells nobody; its clients just lose the link.
+            if (Stopped) return;
             Notify(rest, wasHost ? "miside.session.host.left" : "miside.session.player.left",
                 wasHost ? "host.left" : "player.left", member.RoomId, member);
         }
