@@ -1,4 +1,6 @@
+using System;
 using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace MiSideMultiplayer.Tests
 {
@@ -8,17 +10,17 @@ namespace MiSideMultiplayer.Tests
         public const string Home = "page 'Location Multiplayer Home'";
         public const string Lobby = "page 'Location Multiplayer Lobby'";
 
-        public static Player Start(string name, string config = null)
+        public static Player Start(string name, string config = null, params string[] extra)
         {
-            var player = new Player(name, config);
+            var player = new Player(name, config, extra);
             player.WaitFor("^commands:", 30);
             player.WaitForPage("SELECT MODE", 20);
             return player;
         }
 
-        public static Player LoggedIn(string name, string config = null)
+        public static Player LoggedIn(string name, string config = null, params string[] extra)
         {
-            Player player = Start(name, config);
+            Player player = Start(name, config, extra);
             player.Send("click MULTIPLAYER", "key Return");
             player.WaitForPage(Home, 20);
             return player;
@@ -48,12 +50,26 @@ namespace MiSideMultiplayer.Tests
             HostPublic(host);
             JoinPublic(client, host);
             if (sceneLabel != null) host.Send("click SCENE", "click " + sceneLabel);
-            client.Send("click READY");
+            client.Send("click READY", "watch on");
             host.WaitForPage("[START SESSION]");
+            host.Send("watch on");
             host.Send("click START SESSION");
             host.WaitFor("post-load snapshot barrier released", 60);
             client.WaitFor("applied complete host hierarchy snapshot", 60);
+            host.Send("watch off");
+            client.Send("watch off");
             return (host, client);
+        }
+
+        /// <summary>Polls until the condition holds (what one player did reaches the other).</summary>
+        public static void Eventually(Func<bool> condition, string what, double seconds = 10)
+        {
+            DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline) throw new Xunit.Sdk.XunitException("never: " + what);
+                Thread.Sleep(200);
+            }
         }
 
         public static string Code(string lobbyPage) => Regex.Match(lobbyPage, @"PRIVATE CODE: ([A-Z0-9]{6})").Groups[1].Value;

@@ -20,14 +20,17 @@ namespace MiSideMultiplayer.Tests
         private readonly List<string> _lines = new List<string>();
         private int _read;
 
-        /// <summary>A new player, or (with config) the same player started again with its settings.</summary>
-        public Player(string name, string config = null, params string[] settings)
+        /// <summary>
+        /// A new player, or (with config) the same player started again with its settings; extra
+        /// are more of the host example's arguments.
+        /// </summary>
+        public Player(string name, string config = null, params string[] extra)
         {
             Config = config ?? Path.Combine(Path.GetTempPath(), "mpmp-tests", name + "-" + Guid.NewGuid().ToString("N").Substring(0, 6));
             var args = new List<string> { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--config", Config, "--fps", "60",
                 "--set", "Relay.CentralHost=127.0.0.1" };
             if (config == null) args.AddRange(new[] { "--set", "General.DisplayName=" + name });
-            foreach (string s in settings) args.AddRange(new[] { "--set", s });
+            args.AddRange(extra);
             var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             foreach (string a in args) info.ArgumentList.Add(a);
             _process = Process.Start(info);

@@ -43,7 +43,7 @@ public class GameController : MonoBehaviour
         keyItems.Remove(item);
     }
 
-    /// <summary>Pauses the world (time and sounds) and frees the mouse, or resumes it.</summary>
+    /// <summary>Pauses the world (time and sounds), or resumes it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Pause(bool x, bool fullPause)
     {
@@ -54,7 +54,6 @@ public class GameController : MonoBehaviour
             if (x) source.Pause();
             else source.UnPause();
         }
-        if (scrpm != null) scrpm.stopMouseMove = x;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

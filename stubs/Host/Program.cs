@@ -22,23 +22,28 @@ namespace StandIn.Host
     internal static class Program
     {
         private const string Help =
+            "usage: Host [--config <folder>] [--fps <n>] [--set Section.Key=Value]... [--plugin <path.dll>]...\n" +
             "commands: click <text> | key <KeyCode> | type <text> | wait <seconds> | page | screen | tree [path]\n" +
             "          move <x> <y> <z> | look <x> <y> <z> | active <path> on|off | call <path> <Component>.<Method> [args]\n" +
-            "          set|get <path> <Component>.<field> [value] | where <path> | scene <name> | help | quit";
+            "          set|get <path> <Component>.<field> [value] | where <path> | watch on|off | scene <name> | help | quit";
 
         private static readonly ConcurrentQueue<string> Commands = new ConcurrentQueue<string>();
         private static bool _inputClosed;
+        private static bool _watchGui;
+        private static string _lastGui = "";
 
         private static int Main(string[] args)
         {
             string config = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
             int fps = 30;
             var settings = new System.Collections.Generic.List<string>();
+            var plugins = new System.Collections.Generic.List<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--config" && i + 1 < args.Length) config = args[++i];
                 else if (args[i] == "--fps" && i + 1 < args.Length) fps = int.Parse(args[++i], CultureInfo.InvariantCulture);
                 else if (args[i] == "--set" && i + 1 < args.Length) settings.Add(args[++i]);
+                else if (args[i] == "--plugin" && i + 1 < args.Length) plugins.Add(args[++i]);
             }
 
             Application.logMessageReceived += (text, stack, type) =>
@@ -51,6 +56,14 @@ namespace StandIn.Host
             WriteSettings(pluginType, config, settings);
             var plugin = (BasePlugin)Activator.CreateInstance(pluginType);
             plugin.Load();
+            // Other plug-ins (--plugin path.dll) load after it, as BepInEx loads dependants.
+            foreach (string path in plugins)
+            {
+                foreach (Type type in Assembly.LoadFrom(Path.GetFullPath(path)).GetTypes().Where(t => typeof(BasePlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null))
+                {
+                    ((BasePlugin)Activator.CreateInstance(type)).Load();
+                }
+            }
             SceneManager.LoadScene(Scenes.Menu);
 
             new Thread(ReadInput) { IsBackground = true }.Start();
@@ -59,12 +72,24 @@ namespace StandIn.Host
             var clock = Stopwatch.StartNew();
             double next = 0;
             double waitUntil = 0;
-            while (true)
+            bool quit = false;
+            while (!quit)
             {
-                if (Time.unscaledTime >= waitUntil && Commands.TryDequeue(out string line))
+                // One command a frame, taken as the frame's input.
+                Engine.Step(dt, () =>
                 {
+                    if (Time.unscaledTime < waitUntil) return;
+                    if (!Commands.TryDequeue(out string line))
+                    {
+                        quit = _inputClosed && Commands.IsEmpty;
+                        return;
+                    }
                     line = line.Trim();
-                    if (line == "quit" || line == "exit") break;
+                    if (line == "quit" || line == "exit")
+                    {
+                        quit = true;
+                        return;
+                    }
                     try
                     {
                         double wait = Run(line);
@@ -74,10 +99,8 @@ namespace StandIn.Host
                     {
                         Console.WriteLine("> error: " + ex.Message);
                     }
-                }
-                else if (_inputClosed && Commands.IsEmpty && Time.unscaledTime >= waitUntil) break;
-
-                Engine.Step(dt);
+                });
+                if (_watchGui) WatchGui();
                 next += dt;
                 double ahead = next - clock.Elapsed.TotalSeconds;
                 if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
@@ -169,6 +192,9 @@ namespace StandIn.Host
                 case "call":
                     Call(Find(words[1]), words[2], words.Skip(3).ToArray());
                     return 0;
+                case "watch":
+                    _watchGui = words[1] == "on";
+                    return 0;
                 case "where":
                     Transform at = Find(words[1]).transform;
                     Console.WriteLine("> " + words[1] + " at " + at.position.ToString("F2") + " facing " + at.eulerAngles.ToString("F0"));
@@ -178,8 +204,9 @@ namespace StandIn.Host
                     Member(Find(words[1]), words[2], words[0] == "set" ? words[3] : null);
                     return 0;
                 case "scene":
+                    // The load completes next frame; the next command waits until the scene has started.
                     SceneManager.LoadScene(rest);
-                    return 0;
+                    return 0.1;
                 default:
                     throw new ArgumentException("unknown command (help lists them)");
             }
@@ -294,6 +321,15 @@ namespace StandIn.Host
             foreach (Transform child in t) PrintEntry(child);
         }
 
+        /// <summary>While watching, the IMGUI texts are printed each time they change.</summary>
+        private static void WatchGui()
+        {
+            string now = string.Join(" | ", GUI.DrawnTexts.Select(Plain));
+            if (now == _lastGui) return;
+            _lastGui = now;
+            Console.WriteLine("gui: " + now);
+        }
+
         private static void PrintScreen()
         {
             Console.WriteLine("scene '" + SceneManager.GetActiveScene().name + "' time " + Time.time.ToString("F1", CultureInfo.InvariantCulture) + " timeScale " + Time.timeScale.ToString(CultureInfo.InvariantCulture));
@@ -343,23 +379,29 @@ namespace StandIn.Host
             Console.WriteLine("> " + member + (result != null ? " = " + result : " done"));
         }
 
-        /// <summary>Reads, or sets when a value is given, Component.member (a field or property).</summary>
+        /// <summary>
+        /// Reads, or sets when a value is given, Component.member (a field or property); a read
+        /// follows a chain of members (Component.a.b).
+        /// </summary>
         private static void Member(GameObject target, string member, string value)
         {
-            int dot = member.LastIndexOf('.');
-            Component component = target.GetComponent(member.Substring(0, dot)) ?? throw new ArgumentException("no " + member.Substring(0, dot) + " on " + target.name);
+            string[] parts = member.Split('.');
+            object owner = target.GetComponent(parts[0]) ?? throw new ArgumentException("no " + parts[0] + " on " + target.name);
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-            string name = member.Substring(dot + 1);
-            FieldInfo field = component.GetType().GetField(name, flags);
-            PropertyInfo property = field == null ? component.GetType().GetProperty(name, flags) ?? throw new ArgumentException("no " + name) : null;
-            Type type = field?.FieldType ?? property.PropertyType;
-            if (value != null)
+            for (int i = 1; i < parts.Length; i++)
             {
-                object converted = value == "null" ? null : Convert(value, type);
-                if (field != null) field.SetValue(component, converted);
-                else property.SetValue(component, converted);
+                FieldInfo field = owner.GetType().GetField(parts[i], flags);
+                PropertyInfo property = field == null ? owner.GetType().GetProperty(parts[i], flags) ?? throw new ArgumentException("no " + parts[i]) : null;
+                if (value != null && i == parts.Length - 1)
+                {
+                    object converted = value == "null" ? null : Convert(value, field?.FieldType ?? property.PropertyType);
+                    if (field != null) field.SetValue(owner, converted);
+                    else property.SetValue(owner, converted);
+                }
+                owner = field != null ? field.GetValue(owner) : property.GetValue(owner);
+                if (owner == null) break;
             }
-            Console.WriteLine("> " + member + " = " + (field != null ? field.GetValue(component) : property.GetValue(component)));
+            Console.WriteLine("> " + member + " = " + owner);
         }
 
         private static object Convert(string text, Type type)

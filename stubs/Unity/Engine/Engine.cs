@@ -37,8 +37,11 @@ namespace UnityEngine
             if (!SceneManager.BuildOrder.Contains(name)) SceneManager.BuildOrder.Add(name);
         }
 
-        /// <summary>Runs one frame of dt seconds, as the Unity player does.</summary>
-        public static void Step(float dt)
+        /// <summary>
+        /// Runs one frame of dt seconds, as the Unity player does; input (the host's typed
+        /// commands) is taken at the start of the frame, after the scene loads and before Update.
+        /// </summary>
+        public static void Step(float dt, Action input = null)
         {
             Time.Advance(dt);
             FrameCount++;
@@ -47,6 +50,7 @@ namespace UnityEngine
             {
                 if (op.Step()) PendingLoads.Remove(op);
             }
+            input?.Invoke();
 
             List<MonoBehaviour> live = ActiveBehaviours();
             foreach (MonoBehaviour b in live)
