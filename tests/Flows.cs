@@ -43,10 +43,10 @@ namespace MiSideMultiplayer.Tests
         }
 
         /// <summary>Both in a session in the level chosen by its picker label, loaded and synced.</summary>
-        public static (Player Host, Player Client) InLevel(string sceneLabel = null)
+        public static (Player Host, Player Client) InLevel(string sceneLabel = null, params string[] extra)
         {
-            Player host = LoggedIn("Ann");
-            Player client = LoggedIn("Bob");
+            Player host = LoggedIn("Ann", null, extra);
+            Player client = LoggedIn("Bob", null, extra);
             HostPublic(host);
             JoinPublic(client, host);
             if (sceneLabel != null) host.Send("click SCENE", "click " + sceneLabel);

@@ -13,7 +13,7 @@ namespace MiSideMultiplayer.Tests
         [Fact]
         public void SharedLoadingPassesEachStageWithBothPlayersAndSyncsTheDoors()
         {
-            var (ann, bob) = Flows.InLevel();
+            var (ann, bob) = Flows.InLevel(null, "--set", "General.DebugLogging=true");
             using (ann)
             using (bob)
             {
@@ -33,6 +33,12 @@ namespace MiSideMultiplayer.Tests
                 Assert.Contains("scene 'Scene 1 - RealRoom'", screen);
                 Assert.DoesNotContain("gui:", screen);
                 Assert.DoesNotContain("gui:", ann.Print("screen"));
+
+                // The client's last stage ends with the host's done, and hello goes out every 2 s.
+                int arrived = bob.Log.Length, since = ann.Log.Length;
+                System.Threading.Thread.Sleep(4500);
+                Assert.DoesNotContain("retrying client-ready", bob.Log.Substring(arrived));
+                Assert.InRange(Regex.Matches(ann.Log.Substring(since), "broadcasting hello").Count, 1, 3);
             }
         }
     }

@@ -89,6 +89,26 @@ namespace MiSideMultiplayer.Tests
         }
 
         [Fact]
+        public void HostingFailsOverToTheNextRelayWhenItsOwnIsDown()
+        {
+            const string id = "failover-player";
+            int own = QBRelayFailover.GetStableStartIndex(id);
+            _servers.StopRelay(own);
+            try
+            {
+                using Player ann = Flows.LoggedIn("Ann", null, "--set", "General.PlayerId=" + id);
+                Flows.HostPublic(ann);
+                Assert.Contains(QBRelayFailover.GetName(own) + " did not answer; trying the next relay", ann.Log);
+                Assert.Contains("RpcDispatcher: ready on 127.0.0.1:" + QBRelayFailover.GetPort(own + 1), ann.Log);
+            }
+            finally
+            {
+                _servers.StopRelays();
+                _servers.StartRelays();
+            }
+        }
+
+        [Fact]
         public void StoppingTheRelayShowsEachTheConnectionError()
         {
             using Player ann = Flows.LoggedIn("Ann");

@@ -158,6 +158,9 @@ namespace MiSideMultiplayer.Tests
             Version.Start();
         }
 
+        /// <summary>One central relay goes down (its index in QBRelayFailover's order).</summary>
+        public void StopRelay(int index) => _relays[index].Stop();
+
         public void StopRelays()
         {
             foreach (RelayServer relay in _relays) relay.Stop();
