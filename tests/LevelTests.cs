@@ -78,7 +78,7 @@ namespace MiSideMultiplayer.Tests
         }
 
         [Fact]
-        public void HostMitaLooksAtTheNearestPlayer()
+        public void HostMitaLooksAtAndWalksToTheNearestPlayer()
         {
             _ann.Send("move 0 0 2");
             _bob.Send("move 0 0 -12");
@@ -86,9 +86,22 @@ namespace MiSideMultiplayer.Tests
             _ann.Send("move 0 0 -12");
             _bob.Send("move 0 0 2");
             Flows.Eventually(() => LastGaze(_ann) == IdOf(_bob), "Mita looking at Bob, now the nearer", 15);
+
+            // A walk to the host's player goes to the nearer player.
+            _ann.Send("call Mita MitaPerson.AiWalkToTarget GameController/Player null");
+            _ann.WaitFor("redirected walk from Ann \\(local\\) to Bob \\(puppet\\)");
+            Flows.Eventually(() => Distance(Where(_ann, "Mita"), 0f, 2f) < 1.5f, "Mita beside Bob");
         }
 
         private static string Where(Player p, string path) => Regex.Match(p.Print("where " + path), @"at \(.*?\)").Value;
+
+        private static float Distance(string at, float x, float z)
+        {
+            MatchCollection n = Regex.Matches(at, @"-?\d+\.\d+");
+            float dx = float.Parse(n[0].Value, System.Globalization.CultureInfo.InvariantCulture) - x;
+            float dz = float.Parse(n[2].Value, System.Globalization.CultureInfo.InvariantCulture) - z;
+            return (float)Math.Sqrt(dx * dx + dz * dz);
+        }
 
         private static string LastGaze(Player host)
         {
