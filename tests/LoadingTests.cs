@@ -22,9 +22,11 @@ namespace MiSideMultiplayer.Tests
                     Assert.Contains("gui: " + stage, ann.Log);
                     Assert.Contains("gui: " + stage, bob.Log);
                 }
-                // Each barrier counts the players who finished it; it advances as the last one does.
-                Assert.Contains("(Loaded Players: 1/2)", ann.Log);
+                // Each barrier counts the players who finished it and advances as the last one does;
+                // the last shows them all.
                 Assert.Contains("(Loaded Players: 1/2)", bob.Log);
+                Assert.Contains("gui: Finishing up... | (Loaded Players: 2/2)", ann.Log);
+                Assert.Contains("gui: Finishing up... | (Loaded Players: 2/2)", bob.Log);
                 Assert.DoesNotContain("timed out waiting for players", ann.Log);
                 Assert.Contains("LoadingStageManager: host pipeline complete", ann.Log);
                 Assert.Contains("WorldDoorSync: sent door snapshot", ann.Log);

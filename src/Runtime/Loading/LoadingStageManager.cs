@@ -358,6 +358,11 @@ namespace MiSideMultiplayer.Runtime.Loading
             if (_doneBroadcast) return;
             _doneBroadcast = true;
 
+            // Every player finished the last stage: the overlay, held up until the world snapshot,
+            // shows them all loaded instead of the count the stage started with.
+            var last = LoadingPhases.Get(LoadingPhases.Count - 1);
+            LoadingNetwork.SendPhase(LoadingPhases.Count - 1, last.Id, 1f, _expectedClients, _expectedClients, last.FriendlyName, last.StatusName);
+
             // Tell every remaining peer that loading is done, and resend the
             // signal a few times in case a packet is lost.
             LoadingNetwork.SendDone();
