@@ -1,4 +1,8 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace MiSideMultiplayer.Tests
@@ -7,8 +11,11 @@ namespace MiSideMultiplayer.Tests
     [Collection("relay")]
     public sealed class SessionTests
     {
+        private readonly Servers _servers;
+
         public SessionTests(Servers servers)
         {
+            _servers = servers;
         }
 
         [Fact]
@@ -98,6 +105,38 @@ namespace MiSideMultiplayer.Tests
                 Assert.DoesNotContain("Ann's Game", cid.Page());
             }
         }
+
+        [Fact]
+        public void StalledRelayShowsLowConnectionUntilItAnswersAgain()
+        {
+            // The relays run in their own process here, so that it can be stalled.
+            _servers.StopRelays();
+            _servers.Version.Stop();
+            var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Servers.dll")) { RedirectStandardOutput = true };
+            using Process relays = Process.Start(info);
+            try
+            {
+                Thread.Sleep(1500);
+                var (ann, bob) = Flows.InLevel();
+                using (ann)
+                using (bob)
+                {
+                    Signal("STOP", relays.Id);
+                    Flows.Eventually(() => ann.Print("screen").Contains("text: Low connection"), "the low-connection notice");
+                    Signal("CONT", relays.Id);
+                    Flows.Eventually(() => !ann.Print("screen").Contains("Low connection"), "the notice gone");
+                }
+            }
+            finally
+            {
+                relays.Kill();
+                relays.WaitForExit();
+                _servers.StartRelays();
+                _servers.StartVersion(StandIn.Servers.Program.DefaultVersion);
+            }
+        }
+
+        private static void Signal(string signal, int pid) => Process.Start("kill", "-" + signal + " " + pid).WaitForExit();
 
         private static string IdOf(Player p) => Regex.Match(p.Log, @"loaded \(player (\w+)\)").Groups[1].Value;
     }
