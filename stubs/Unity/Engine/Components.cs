@@ -45,13 +45,7 @@ namespace UnityEngine
             _pixels = new Color[Math.Max(0, width * height)];
         }
 
-        public static Texture2D whiteTexture => new Texture2D(4, 4);
-
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? _pixels[y * width + x] : Color.clear;
-        public void SetPixels(Color[] colors) => _pixels = (Color[])colors.Clone();
         public void SetPixels32(Color32[] colors) => _pixels = colors.Select(c => (Color)c).ToArray();
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -100,7 +94,6 @@ namespace UnityEngine
 
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
 
-        public static Il2CppStringArray GetOSInstalledFontNames() => new Il2CppStringArray(new[] { "Arial" });
     }
 
     public sealed class Shader : Object
@@ -120,7 +113,6 @@ namespace UnityEngine
 
         public string GetPropertyName(int index) => null;
 
-        public static int PropertyToID(string name) => name?.GetHashCode() ?? 0;
     }
 
     public sealed class Material : Object
@@ -159,7 +151,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => _props[name] = value;
         public float GetFloat(string name) => _props.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void SetInt(string name, int value) => _props[name] = (float)value;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture value) => _props[name] = value;
         public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null;
         public void EnableKeyword(string keyword) { }
@@ -211,7 +202,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh mesh { get; set; }
-        public Mesh sharedMesh { get => mesh; set => mesh = value; }
     }
 
     public sealed class Mesh : Object
@@ -227,7 +217,6 @@ namespace UnityEngine
         public string text { get; set; } = "";
         public Color color { get; set; } = Color.white;
         public int fontSize { get; set; }
-        public float characterSize { get; set; } = 1f;
         public TextAnchor anchor { get; set; }
         public TextAlignment alignment { get; set; }
         public Font font { get; set; }
@@ -242,11 +231,6 @@ namespace UnityEngine
     {
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
 
-        public float fieldOfView { get; set; } = 60f;
-
-        public Ray ViewportPointToRay(Vector3 p) => new Ray(transform.position, transform.forward);
-
-        public Ray ScreenPointToRay(Vector3 p) => new Ray(transform.position, transform.forward);
     }
 
     // ── Physics ──────────────────────────────────────────────────────────
@@ -355,11 +339,7 @@ namespace UnityEngine
 
     public sealed class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public Vector3 velocity { get; set; }
-        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
-        public Vector3 angularVelocity { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
     }
 
@@ -380,9 +360,6 @@ namespace UnityEngine
         public string name { get; set; }
         public AnimatorControllerParameterType type { get; set; }
         public int nameHash => Animator.StringToHash(name);
-        public float defaultFloat { get; set; }
-        public int defaultInt { get; set; }
-        public bool defaultBool { get; set; }
     }
 
     public struct AnimatorStateInfo
@@ -393,7 +370,6 @@ namespace UnityEngine
         public float length => 1f;
         public float speed => 1f;
         public bool loop => false;
-        public bool IsName(string name) => shortNameHash == Animator.StringToHash(name) || fullPathHash == Animator.StringToHash(name);
     }
 
     public class RuntimeAnimatorController : Object
@@ -415,7 +391,6 @@ namespace UnityEngine
         public float speed { get; set; } = 1f;
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public int parameterCount => _parameters.Count;
         public int layerCount => _layerWeights.Count;
         public Il2CppReferenceArray<AnimatorControllerParameter> parameters => new Il2CppReferenceArray<AnimatorControllerParameter>(_parameters.ToArray());
@@ -434,9 +409,6 @@ namespace UnityEngine
         public void AddParameter(string name, AnimatorControllerParameterType type) =>
             _parameters.Add(new AnimatorControllerParameter { name = name, type = type });
 
-        /// <summary>The stand-in's controller: declares another layer.</summary>
-        public void AddLayer() => _layerWeights.Add(0f);
-
         public AnimatorControllerParameter GetParameter(int index) => _parameters[index];
 
         public bool GetBool(string name) => GetBool(StringToHash(name));
@@ -451,8 +423,6 @@ namespace UnityEngine
         public int GetInteger(int id) => (int)GetFloat(id);
         public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
         public void SetInteger(int id, int value) => _values[id] = value;
-        public void SetTrigger(string name) => _values[StringToHash(name)] = 1f;
-        public void ResetTrigger(string name) => _values[StringToHash(name)] = 0f;
         public float GetLayerWeight(int layer) => layer >= 0 && layer < _layerWeights.Count ? _layerWeights[layer] : 0f;
         public void SetLayerWeight(int layer, float weight) { if (layer >= 0 && layer < _layerWeights.Count) _layerWeights[layer] = weight; }
 
@@ -468,8 +438,6 @@ namespace UnityEngine
             _states[l] = new AnimatorStateInfo { fullPathHash = stateNameHash, shortNameHash = stateNameHash, normalizedTime = Math.Max(0f, normalizedTime) };
         }
 
-        public void CrossFade(string stateName, float duration) => Play(stateName);
-        public void CrossFade(int stateHash, float duration, int layer, float normalizedTime) => Play(stateHash, layer, normalizedTime);
         public void CrossFadeInFixedTime(string stateName, float duration) => Play(stateName);
         public void CrossFadeInFixedTime(int stateHash, float duration, int layer, float fixedTime) => Play(stateHash, layer, 0f);
         public void Update(float deltaTime) { }
@@ -522,24 +490,17 @@ namespace UnityEngine.AI
 
         public float speed { get; set; } = 3.5f;
         public float stoppingDistance { get; set; }
-        public float angularSpeed { get; set; } = 120f;
-        public float acceleration { get; set; } = 8f;
         public bool updateRotation { get; set; } = true;
         public bool updatePosition { get; set; } = true;
         public bool isOnNavMesh => enabled && gameObject.activeInHierarchy;
         public bool hasPath => _s.HasPath;
-        public bool pathPending => false;
-        public bool isStopped { get => _s.Stopped; set => _s.Stopped = value; }
         public Vector3 velocity { get; set; }
-        public Vector3 nextPosition { get => transform.position; set => transform.position = value; }
 
         public Vector3 destination
         {
             get => _s.HasPath ? _s.Destination : transform.position;
             set => SetDestination(value);
         }
-
-        public float remainingDistance => _s.HasPath ? Vector3.Distance(transform.position, _s.Destination) : 0f;
 
         public bool SetDestination(Vector3 target)
         {
@@ -550,13 +511,6 @@ namespace UnityEngine.AI
         }
 
         public void ResetPath() => _s.HasPath = false;
-
-        public bool Warp(Vector3 position)
-        {
-            transform.position = position;
-            _s.HasPath = false;
-            return true;
-        }
 
         void IEngineTick.EngineTick()
         {

@@ -81,7 +81,6 @@ namespace UnityEngine.Events
 
         public void RemoveAllListeners() => Listeners.Clear();
 
-        public int GetPersistentEventCount() => 0;
     }
 
     public class UnityEvent : UnityEventBase
@@ -97,12 +96,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call)
         {
             if (call != null) Listeners.Add(call);
-        }
-
-        public void RemoveListener(UnityAction call)
-        {
-            if (call == null) return;
-            Listeners.RemoveAll(l => l.Targets.SequenceEqual(call.Targets));
         }
 
         public void Invoke()

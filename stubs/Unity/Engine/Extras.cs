@@ -39,7 +39,6 @@ namespace UnityEngine.EventSystems
     public class PointerEventData : BaseEventData
     {
         public Vector2 position { get; set; }
-        public int clickCount { get; set; } = 1;
     }
 
     public sealed class EventSystem : Behaviour
@@ -102,7 +101,6 @@ namespace UnityEngine.Rendering.PostProcessing
         public float priority { get; set; }
         public float weight { get; set; } = 1f;
         public PostProcessProfile profile { get; set; }
-        public PostProcessProfile sharedProfile { get; set; }
     }
 
     public sealed class PostProcessLayer : Behaviour

@@ -46,23 +46,11 @@ namespace UnityEngine
 
         public static string inputString => _typed;
 
-        public static bool anyKeyDown => Down.Count > 0;
-
-        public static bool anyKey => Held.Count > 0 || Down.Count > 0;
-
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
 
         public static bool GetKey(KeyCode key) => Held.Contains(key) || Down.Contains(key);
 
-        public static bool GetKeyUp(KeyCode key) => false;
-
         public static bool GetMouseButtonDown(int button) => Down.Contains(KeyCode.Mouse0 + button);
-
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-
-        public static bool GetMouseButtonUp(int button) => false;
-
-        public static float GetAxis(string axis) => 0f;
 
         /// <summary>The host presses a key: down for the next frame, and a KeyDown event for OnGUI.</summary>
         public static void PressKey(KeyCode key)
@@ -70,13 +58,6 @@ namespace UnityEngine
             Down.Add(key);
             char c = key == KeyCode.Return || key == KeyCode.KeypadEnter ? '\n' : key == KeyCode.Space ? ' ' : '\0';
             Events.Add(new Event { type = EventType.KeyDown, keyCode = key, character = c });
-        }
-
-        /// <summary>The host holds a key down (for GetKey) until it releases it.</summary>
-        public static void HoldKey(KeyCode key, bool held)
-        {
-            if (held) Held.Add(key);
-            else Held.Remove(key);
         }
 
         /// <summary>The host types text: one KeyDown event per character, and inputString.</summary>
@@ -150,8 +131,6 @@ namespace UnityEngine
         public EventModifiers modifiers { get; set; }
         public bool shift => (modifiers & EventModifiers.Shift) != 0;
         public bool control => (modifiers & EventModifiers.Control) != 0;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp;
 
         public void Use() => type = EventType.Used;
     }
@@ -216,14 +195,12 @@ namespace UnityEngine
         public TextClipping clipping { get; set; }
         public Font font { get; set; }
         public GUIStyleState normal { get; set; } = new GUIStyleState();
-        public GUIStyleState hover { get; set; } = new GUIStyleState();
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
 
         public Vector2 CalcSize(GUIContent content) =>
             new Vector2((content?.text?.Length ?? 0) * Math.Max(1, fontSize == 0 ? 13 : fontSize) * 0.55f, (fontSize == 0 ? 13 : fontSize) * 1.3f);
 
-        public float CalcHeight(GUIContent content, float width) => CalcSize(content).y;
     }
 
     public sealed class GUIContent
@@ -238,7 +215,6 @@ namespace UnityEngine
         public GUIStyle label { get; set; } = new GUIStyle { fontSize = 13 };
         public GUIStyle box { get; set; } = new GUIStyle { fontSize = 13 };
         public GUIStyle button { get; set; } = new GUIStyle { fontSize = 13 };
-        public GUIStyle textField { get; set; } = new GUIStyle { fontSize = 13 };
         public Font font { get; set; }
     }
 
@@ -248,8 +224,6 @@ namespace UnityEngine
         private static List<string> _lastFrame = new List<string>();
 
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static int depth { get; set; }
         public static bool enabled { get; set; } = true;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
@@ -300,15 +274,10 @@ namespace UnityEngine
     public static class GUIUtility
     {
         public static string systemCopyBuffer { get; set; } = "";
-        public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
 
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
         }
 
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint)
-        {
-        }
     }
 }

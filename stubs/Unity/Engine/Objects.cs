@@ -356,29 +356,6 @@ namespace UnityEngine
 
         public static GameObject FindGameObjectWithTag(string tag) => Engine.ActiveGameObjects().FirstOrDefault(g => g.CompareTag(tag));
 
-        public static Il2CppReferenceArray<GameObject> FindGameObjectsWithTag(string tag) =>
-            new Il2CppReferenceArray<GameObject>(Engine.ActiveGameObjects().Where(g => g.CompareTag(tag)).ToArray());
-
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>();
-            go.AddComponent<MeshRenderer>();
-            if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
-            else if (type == PrimitiveType.Capsule) go.AddComponent<CapsuleCollider>();
-            else go.AddComponent<BoxCollider>();
-            return go;
-        }
-    }
-
-    public enum PrimitiveType
-    {
-        Sphere,
-        Capsule,
-        Cylinder,
-        Cube,
-        Plane,
-        Quad
     }
 
     public class Component : Object
@@ -467,8 +444,6 @@ namespace UnityEngine
         public MonoBehaviour(IntPtr pointer) : base(pointer)
         {
         }
-
-        public bool useGUILayout { get; set; } = true;
 
         public static void print(object message) => Debug.Log(message);
     }
@@ -623,8 +598,6 @@ namespace UnityEngine
 
         public Vector3 up => rotation * Vector3.up;
 
-        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
-
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
 
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -634,23 +607,11 @@ namespace UnityEngine
             return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
         public void SetPositionAndRotation(Vector3 p, Quaternion r)
         {
             position = p;
             rotation = r;
         }
-
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r)
-        {
-            localPosition = p;
-            localRotation = r;
-        }
-
-        public void Translate(Vector3 d) => position += rotation * d;
 
         public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
 
@@ -679,15 +640,6 @@ namespace UnityEngine
             list.Insert(Math.Max(0, Math.Min(index, list.Count)), this);
         }
 
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void DetachChildren()
-        {
-            foreach (var c in T.Children.ToList()) c.SetParent(null);
-        }
-
         /// <summary>A path of child names joined by '/', inactive children included.</summary>
         public Transform Find(string path)
         {
@@ -702,6 +654,5 @@ namespace UnityEngine
             return t;
         }
 
-        public Transform FindChild(string name) => Find(name);
     }
 }

@@ -18,7 +18,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => Engine.FrameCount;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => Clock.Elapsed.TotalSeconds;
 
@@ -56,10 +55,6 @@ namespace UnityEngine
 
         public static bool isPlaying => true;
         public static string version => "1.0";
-        public static string productName => "Game";
-        public static int targetFrameRate { get; set; } = 60;
-        public static bool runInBackground { get; set; }
-        public static string persistentDataPath => System.IO.Path.GetTempPath();
 
         /// <summary>What OpenURL was last asked to open (nothing is opened here).</summary>
         public static string LastOpenedUrl { get; private set; }

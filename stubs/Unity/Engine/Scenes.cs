@@ -34,9 +34,7 @@ namespace UnityEngine.SceneManagement
         public string name => Data?.Name ?? "";
         public string path => Data == null ? "" : "Assets/Scenes/" + Data.Name + ".unity";
         public bool isLoaded => Data != null && Data.IsLoaded;
-        public int buildIndex => Data?.BuildIndex ?? -1;
         public int handle => Data?.Handle ?? 0;
-        public int rootCount => Data?.Roots.Count ?? 0;
 
         public bool IsValid() => Data != null;
 
@@ -91,22 +89,9 @@ namespace UnityEngine.SceneManagement
 
         public static int sceneCount => Loaded.Count;
 
-        public static int sceneCountInBuildSettings => BuildOrder.Count;
-
         public static Scene GetActiveScene() => new Scene(ActiveSceneData);
 
         public static Scene GetSceneAt(int index) => new Scene(Loaded[index]);
-
-        public static Scene GetSceneByName(string name) => new Scene(Loaded.FirstOrDefault(s => s.Name == name));
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (scene.Data == null || !scene.Data.IsLoaded) return false;
-            SceneData previous = ActiveSceneData;
-            ActiveSceneData = scene.Data;
-            if (previous != scene.Data) _activeSceneChanged?.Invoke(new Scene(previous), scene);
-            return true;
-        }
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
 
@@ -123,15 +108,6 @@ namespace UnityEngine.SceneManagement
         {
             var op = new AsyncOperation(sceneName, mode, immediate: false);
             Engine.PendingLoads.Add(op);
-            return op;
-        }
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName)
-        {
-            SceneData data = Loaded.FirstOrDefault(s => s.Name == sceneName);
-            var op = new AsyncOperation(sceneName, LoadSceneMode.Additive, immediate: true) { Unload = true };
-            if (data != null) Unload(data);
-            op.Finish();
             return op;
         }
 

@@ -64,17 +64,6 @@ namespace UnityEngine
         }
 
         public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            sizeDelta = axis == Axis.Horizontal ? new Vector2(size, sizeDelta.y) : new Vector2(sizeDelta.x, size);
-        }
-
-        public enum Axis
-        {
-            Horizontal,
-            Vertical
-        }
     }
 
     public enum RenderMode
@@ -127,17 +116,6 @@ namespace UnityEngine
             return true;
         }
 
-        public static string ToHtmlStringRGBA(Color color)
-        {
-            Color32 c = color;
-            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2") + c.a.ToString("X2");
-        }
-
-        public static string ToHtmlStringRGB(Color color)
-        {
-            Color32 c = color;
-            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
-        }
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -145,7 +123,6 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public sealed class CanvasRenderer : Component
@@ -156,7 +133,6 @@ namespace UnityEngine
     {
         public Vector3 position;
         public Color32 color;
-        public Vector4 uv0;
     }
 }
 
@@ -177,15 +153,11 @@ namespace UnityEngine.UI
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public Material material { get; set; }
-        public RectTransform rectTransform => transform as RectTransform;
 
-        public void SetVerticesDirty() { }
-        public void SetAllDirty() { }
     }
 
     public class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Text : MaskableGraphic
@@ -198,10 +170,6 @@ namespace UnityEngine.UI
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
         public bool supportRichText { get; set; } = true;
-        public bool resizeTextForBestFit { get; set; }
-        public float lineSpacing { get; set; } = 1f;
-        public float preferredWidth => (text?.Length ?? 0) * fontSize * 0.55f;
-        public float preferredHeight => fontSize * 1.3f * (1 + (text ?? "").Split('\n').Length - 1);
     }
 
     public class Image : MaskableGraphic
@@ -209,7 +177,6 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public float fillAmount { get; set; } = 1f;
-        public FillMethod fillMethod { get; set; }
         public bool preserveAspect { get; set; }
 
         public enum Type
@@ -274,7 +241,6 @@ namespace UnityEngine.UI
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
-        public float verticalNormalizedPosition { get; set; } = 1f;
 
         public enum MovementType
         {
@@ -318,26 +284,16 @@ namespace UnityEngine.UI
 
     public sealed class LayoutElement : Behaviour
     {
-        public float minWidth { get; set; } = -1f;
-        public float minHeight { get; set; } = -1f;
-        public float preferredWidth { get; set; } = -1f;
-        public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
-        public bool ignoreLayout { get; set; }
     }
 
     public static class LayoutRebuilder
     {
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
     }
 
     public sealed class CanvasScaler : Behaviour
     {
         public ScaleMode uiScaleMode { get; set; }
-        public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
-        public float matchWidthOrHeight { get; set; }
         public float scaleFactor { get; set; } = 1f;
 
         public enum ScaleMode
@@ -356,7 +312,6 @@ namespace UnityEngine.UI
 
         public int currentVertCount => _vertices.Count;
 
-        public void AddVert(UIVertex v) => _vertices.Add(v);
         public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = _vertices[i];
         public void SetUIVertex(UIVertex vertex, int i) => _vertices[i] = vertex;
         public void Clear() => _vertices.Clear();
@@ -377,7 +332,6 @@ namespace UnityEngine.UI
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
 
         public override void ModifyMesh(VertexHelper vh) { }
     }

@@ -40,12 +40,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
             return Il2CppObjectPool.Owner(Pointer) as T;
         }
 
-        public T Cast<T>() where T : Il2CppObjectBase
-        {
-            return TryCast<T>() ?? throw new InvalidCastException(
-                "Can't cast object of type " + Il2CppObjectPool.Owner(Pointer)?.GetType().Name + " to " + typeof(T).Name);
-        }
-
         /// <summary>The object that owns this pointer (itself for an original).</summary>
         protected internal Il2CppObjectBase Owner => Il2CppObjectPool.Owner(Pointer) ?? this;
 
@@ -267,10 +261,6 @@ namespace Il2CppInterop.Runtime
             return (uint)Il2CppClassLayout.OffsetOfField(field);
         }
 
-        public static string il2cpp_class_get_name(IntPtr klass)
-        {
-            return Il2CppClassLayout.FromHandle(klass)?.Type.Name;
-        }
     }
 
     public static class Il2CppType
@@ -310,8 +300,6 @@ namespace Il2CppInterop.Runtime.Injection
         {
             lock (Registered) return Registered.Contains(type);
         }
-
-        public static bool IsTypeRegisteredInIl2Cpp<T>() => IsTypeRegisteredInIl2Cpp(typeof(T));
     }
 }
 
@@ -368,14 +356,5 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppStructArray(T[] items) : base(items) { }
 
         public static implicit operator Il2CppStructArray<T>(T[] items) => items == null ? null : new Il2CppStructArray<T>(items);
-    }
-
-    public class Il2CppStringArray : Il2CppArrayBase<string>
-    {
-        public Il2CppStringArray(long size) : base(new string[size]) { }
-
-        public Il2CppStringArray(string[] items) : base(items) { }
-
-        public static implicit operator Il2CppStringArray(string[] items) => items == null ? null : new Il2CppStringArray(items);
     }
 }
