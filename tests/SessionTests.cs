@@ -43,8 +43,11 @@ namespace MiSideMultiplayer.Tests
                 ann.Send("call GameController/Interface/BlackScreen BlackScreen.NextLevel \"Scene 5 - StartHorror\"");
                 bob.WaitFor("following host into 'Scene 5 - StartHorror'", 20);
                 bob.WaitFor("sceneLoaded 'Scene 5 - StartHorror'", 40);
-                Assert.Contains("scene 'Scene 5 - StartHorror'", bob.Print("screen"));
                 Assert.Contains("Count = 0", bob.Print("get GameController GameController.keyItems.Count"));
+                // Both stay there past the shared load's 8 s fallback delay.
+                Thread.Sleep(10000);
+                Assert.Contains("scene 'Scene 5 - StartHorror'", bob.Print("screen"));
+                Assert.Contains("scene 'Scene 5 - StartHorror'", ann.Print("screen"));
             }
         }
 

@@ -471,8 +471,13 @@ namespace MiSideMultiplayer.Runtime.Loading
                 }
 
                 // If the requested destination has not become active after
-                // the fallback delay, request a fallback load.
-                if (!string.IsNullOrEmpty(_loadFallbackTarget) &&
+                // the fallback delay, request a fallback load. Once it is active the target is
+                // dropped, so later scene changes in the session are not undone.
+                if (string.Equals(activeScene, _loadFallbackTarget, StringComparison.Ordinal))
+                {
+                    _loadFallbackTarget = null;
+                }
+                else if (!string.IsNullOrEmpty(_loadFallbackTarget) &&
                     !string.Equals(activeScene, _loadFallbackTarget, StringComparison.Ordinal) &&
                     !string.Equals(activeScene, "SceneMenu", StringComparison.Ordinal) &&
                     Time.unscaledTime >= _loadFallbackAt &&
