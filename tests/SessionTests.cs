@@ -101,6 +101,7 @@ namespace MiSideMultiplayer.Tests
             {
                 ann.Send("call GameController/Interface/BlackScreen BlackScreen.NextLevel SceneMenu");
                 ann.WaitFor("host departure announced", 10);
+                Assert.Contains("(Ann left the session.)", bob.WaitForPage("Connection Error", 30));
                 using Player cid = Flows.LoggedIn("Cid");
                 cid.Send("click PLAY", "click PUBLIC LOBBY");
                 cid.WaitFor("scanning Server", 20);

@@ -137,15 +137,7 @@ namespace StandIn.Servers
                     Register(member, payload);
                     return;
                 case "miside.session.unregister":
-                    lock (_gate)
-                    {
-                        string roomId = Str(payload, "roomId");
-                        if (_registrations.TryGetValue(roomId, out Registration reg) && reg.Host == member)
-                        {
-                            _registrations.Remove(roomId);
-                            _started.Remove(roomId);
-                        }
-                    }
+                    Unregister(member, Str(payload, "roomId"));
                     return;
                 case "miside.session.list":
                     Respond(member, new { type = "session.list.result", sessions = ListSessions() });
@@ -206,6 +198,25 @@ namespace StandIn.Servers
             Log("register room=" + roomId + " by " + member.PlayerId + " visibility=" + visibility +
                 (reason.Length == 0 ? " ok" : " rejected: " + reason));
             Respond(member, new { type = "session.registered", ok = reason.Length == 0, reason = reason });
+        }
+
+        // The host delisting its room is the host leaving: the whole room is told, the host
+        // included, while it is still connected (the close that may follow tells the rest again).
+        private void Unregister(Member member, string roomId)
+        {
+            Member[] room;
+            lock (_gate)
+            {
+                if (!_registrations.TryGetValue(roomId, out Registration reg) || reg.Host != member)
+                {
+                    return;
+                }
+                _registrations.Remove(roomId);
+                _started.Remove(roomId);
+                room = _rooms.TryGetValue(roomId, out List<Member> members) ? members.ToArray() : new Member[0];
+            }
+            Log("unregister room=" + roomId + " by " + member.PlayerId);
+            Notify(room, "miside.session.host.left", "host.left", roomId, member);
         }
 
         private object[] ListSessions()
