@@ -32,7 +32,11 @@ namespace MiSideMultiplayer.Tests
             using Player bob = Flows.LoggedIn("Bob");
             ann.Send("click PLAY", "click HOST GAME", "click SESSION TYPE", "click START HOSTING");
             string code = Flows.Code(ann.WaitForPage("PRIVATE CODE:"));
-            bob.Send("click PLAY", "click PRIVATE LOBBY", "click CODE", "type " + code, "key Return", "click JOIN");
+            bob.Send("click PLAY", "click PRIVATE LOBBY", "click JOIN");
+            bob.WaitForPage("Private Lobby Not Found");
+            bob.Send("click OK");
+            bob.WaitForPage("page 'Location Multiplayer Private Lobby'");
+            bob.Send("click CODE", "type " + code, "key Return", "click JOIN");
             Assert.Contains("[Ann   Ready]", bob.WaitForPage("[Bob   Not Ready]", 30));
             ann.WaitForPage("[Bob   Not Ready]");
         }

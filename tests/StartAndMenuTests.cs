@@ -133,6 +133,8 @@ namespace MiSideMultiplayer.Tests
             p.WaitForPage("[MULTIPLAYER SETTINGS]");
             p.Send("click MULTIPLAYER SETTINGS");
             p.WaitForPage("page 'Location MainOptions Multiplayer' — MULTIPLAYER SETTINGS");
+            p.Send("click BACK");
+            p.WaitForPage("page 'Location MainOptions'");
         }
     }
 }

@@ -424,6 +424,7 @@ internal static class MultiplayerPrivateLobbyMenu
         if (string.IsNullOrEmpty(_code))
         {
             DiagnosticLog.Warning("MultiplayerPrivateLobbyMenu: JOIN — no code entered.");
+            MultiplayerConnectionErrorHandler.ShowPrivateLobbyNotFound();
             return;
         }
         if (_lobbyMenu == null)
