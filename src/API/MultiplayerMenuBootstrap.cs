@@ -1,6 +1,5 @@
 using MiSideMultiplayer.API.Events;
 using MiSideMultiplayer.API.Factories;
-using UnityEngine;
 
 namespace MiSideMultiplayer.API
 {
@@ -11,7 +10,6 @@ namespace MiSideMultiplayer.API
         internal const string PageName = "Location MainOptions Multiplayer";
         internal const string PageTitle = "MULTIPLAYER SETTINGS";
         internal const string ButtonLabel = "MULTIPLAYER SETTINGS";
-        private const float BackY = -650f;
 
         internal static void Build()
         {
@@ -35,16 +33,7 @@ namespace MiSideMultiplayer.API
                 .SetObjectName(PageName)
                 .SetTitle(PageTitle)
                 .Build();
-                MenuOption back = new MenuOptionFactory()
-                .SetName("BACK")
-                .SetParent(multiplayerPage)
-                .SetNextLocation(locationMain)
-                .Build();
-                if (back != null)
-                {
-                    RectTransform rt = back.OptionObject.GetComponent<RectTransform>();
-                    rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, BackY);
-                }
+                SettingsMenuManager.AddBack(multiplayerPage, locationMain);
                 DiagnosticLog.Info($"MultiplayerMenuBootstrap: built '{PageName}'.");
             }
 

@@ -33,14 +33,20 @@ namespace MiSideMultiplayer.API
             page = new MenuFactory().SetObjectName(pageName).SetTitle(title).Build();
             if (page == null) return null;
             new MenuOptionFactory().SetName(title).SetParent(settings).SetNextLocation(page).Build();
-            MenuOption back = new MenuOptionFactory().SetName("BACK").SetParent(page).SetNextLocation(settings).Build();
+            AddBack(page, settings);
+            DiagnosticLog.Info("SettingsMenuManager: built '" + pageName + "'.");
+            return page;
+        }
+
+        /// <summary>A BACK to target at the foot of the page.</summary>
+        internal static void AddBack(GameMenu page, GameMenu target)
+        {
+            MenuOption back = new MenuOptionFactory().SetName("BACK").SetParent(page).SetNextLocation(target).Build();
             if (back != null)
             {
                 RectTransform rt = back.OptionObject.GetComponent<RectTransform>();
                 rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, BackY);
             }
-            DiagnosticLog.Info("SettingsMenuManager: built '" + pageName + "'.");
-            return page;
         }
     }
 }

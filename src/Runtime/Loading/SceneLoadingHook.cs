@@ -478,7 +478,6 @@ namespace MiSideMultiplayer.Runtime.Loading
                     _loadFallbackTarget = null;
                 }
                 else if (!string.IsNullOrEmpty(_loadFallbackTarget) &&
-                    !string.Equals(activeScene, _loadFallbackTarget, StringComparison.Ordinal) &&
                     !string.Equals(activeScene, "SceneMenu", StringComparison.Ordinal) &&
                     Time.unscaledTime >= _loadFallbackAt &&
                     Time.unscaledTime >= _nextLoadFallbackRetryTime)
