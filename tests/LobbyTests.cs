@@ -33,7 +33,7 @@ namespace MiSideMultiplayer.Tests
             ann.Send("click PLAY", "click HOST GAME", "click SESSION TYPE", "click START HOSTING");
             string code = Flows.Code(ann.WaitForPage("PRIVATE CODE:"));
             bob.Send("click PLAY", "click PRIVATE LOBBY", "click JOIN");
-            bob.WaitForPage("Private Lobby Not Found");
+            bob.WaitForPage("page 'Location Multiplayer Error' — Private Lobby Not Found");
             bob.Send("click OK");
             bob.WaitForPage("page 'Location Multiplayer Private Lobby'");
             bob.Send("click CODE", "type " + code, "key Return", "click JOIN");
@@ -89,7 +89,7 @@ namespace MiSideMultiplayer.Tests
             Flows.JoinPublic(bob, ann);
             ann.Send("click EXIT", "click PRESS AGAIN TO EXIT");
             ann.WaitForPage("page 'Location Multiplayer Play'");
-            Assert.Contains("(Ann left the session.)", bob.WaitForPage("Connection Error"));
+            Assert.Contains("Connection Error", bob.WaitForPage("(Ann left the session.)"));
         }
 
         [Fact]

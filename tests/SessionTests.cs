@@ -24,7 +24,8 @@ namespace MiSideMultiplayer.Tests
             var (ann, bob) = Flows.InLevel();
             using (ann)
             {
-                ann.WaitFor("spawned puppet for 'Bob'");
+                // The puppet may be spawned before the line InLevel waits for, so the whole log is read.
+                Flows.Eventually(() => ann.Log.Contains("spawned puppet for 'Bob'"), "Bob's puppet", 20);
                 bob.Dispose();
                 ann.WaitFor("removed puppet for 'Bob'");
                 Assert.Contains("text: Bob left.", ann.Print("screen"));
@@ -101,7 +102,7 @@ namespace MiSideMultiplayer.Tests
             {
                 ann.Send("call GameController/Interface/BlackScreen BlackScreen.NextLevel SceneMenu");
                 ann.WaitFor("host departure announced", 10);
-                Assert.Contains("(Ann left the session.)", bob.WaitForPage("Connection Error", 30));
+                Assert.Contains("Connection Error", bob.WaitForPage("(Ann left the session.)", 30));
                 using Player cid = Flows.LoggedIn("Cid");
                 cid.Send("click PLAY", "click PUBLIC LOBBY");
                 cid.WaitFor("scanning Server", 20);
