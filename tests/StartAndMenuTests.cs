@@ -62,7 +62,7 @@ namespace MiSideMultiplayer.Tests
             {
                 using Player p = Flows.Start("Ann");
                 p.Send("click MULTIPLAYER", "key Return");
-                p.WaitForPage("Version Mismatch", 20);
+                p.WaitForPage("page 'Location Multiplayer Error' — Version Mismatch", 20);
             }
             finally
             {
@@ -73,7 +73,7 @@ namespace MiSideMultiplayer.Tests
             {
                 using Player p = Flows.Start("Ann");
                 p.Send("click MULTIPLAYER", "key Return");
-                Assert.Contains("(Could not log in", p.WaitForPage("Connection Error", 30));
+                Assert.Contains("(Could not log in", p.WaitForPage("page 'Location Multiplayer Error' — Connection Error", 30));
             }
             finally
             {
@@ -120,7 +120,7 @@ namespace MiSideMultiplayer.Tests
             p.Send("click BACK", "click PRIVATE LOBBY");
             p.WaitForPage("[JOIN]");
             p.Send("click BACK", "click DIRECT CONNECT", "click CONNECT");
-            Assert.Contains("(Enter a valid IP address.)", p.WaitForPage("Invalid Direct Connect Address"));
+            Assert.Contains("(Enter a valid IP address.)", p.WaitForPage("page 'Location Multiplayer Error' — Invalid Direct Connect Address"));
             p.Send("click OK");
             p.WaitForPage("page 'Location Multiplayer Direct Connect'");
         }
