@@ -101,7 +101,7 @@ namespace MiSideMultiplayer
                         // Forces BuildClones again on the next apply even when the item name has
                         // not changed.
                         st.HasBuiltClones = false;
-                        st.Clones.Clear();
+                        DestroyClones(st);
                     }
                 }
                 // This only logs; sources are found on demand in TryGetSceneItem.
@@ -631,7 +631,8 @@ namespace MiSideMultiplayer
             if (string.IsNullOrEmpty(name)) return false;
 
             GameObject cached;
-            if (sceneItemCache.TryGetValue(name, out cached) && cached != null)
+            if (sceneItemCache.TryGetValue(name, out cached) && cached != null
+                && (cached != FindLocalHandBone() || string.Equals(TryGetLocalHeldItemName(), name, StringComparison.Ordinal)))
             {
                 source = cached;
                 return true;
