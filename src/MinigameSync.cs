@@ -1753,7 +1753,7 @@ namespace MiSideMultiplayer
                         capturedController.StartGame(capturedAutomate);
                     }
                 },
-                true,
+                !string.Equals(gameId, GameCardId, StringComparison.Ordinal),
                 IsDynamicMinigameId(gameId) ? gameId : null);
         }
 
