@@ -167,7 +167,7 @@ namespace MiSideMultiplayer
             var controller = _active;
             if (controller != null)
             {
-                controller.OnRemoteMitaStateReceived(state);
+                controller.ApplyRemoteState(state);
             }
         }
 
