@@ -49,16 +49,15 @@ namespace MiSideMultiplayer
                     return _resolvedHostId;
                 }
 
-                if (_resolvedHostId.Length > 0)
-                {
-                    // Once a host is known, keep it even if puppets temporarily despawn
-                    // out of PuppetRegistry.
-                    return _resolvedHostId;
-                }
-
                 // Scan PuppetRegistry. We include the local id in the candidate set so the
                 // local player can pick itself before any puppets are known.
                 string lowest = _localPlayerId;
+                if (_resolvedHostId.Length > 0 && string.CompareOrdinal(_resolvedHostId, lowest) < 0)
+                {
+                    // Once a host is known, keep it even if puppets temporarily despawn
+                    // out of PuppetRegistry; a lower id seen later still replaces it.
+                    lowest = _resolvedHostId;
+                }
                 foreach (PuppetController p in PuppetRegistry.AllPuppets)
                 {
                     if (p == null || p.GameObject == null) continue;
