@@ -59,10 +59,9 @@ public sealed class MitaSampler
             return;
         }
 
-        // Re-discover the instances, then publish a fresh state sample for
+        // Re-discover the instances in Tick below, then publish a fresh state sample for
         // every entry we track.
         active.nextFindTime = 0;
-        active.RefreshInstances();
 
         foreach (Entry entry in active._entries.Values)
         {
@@ -308,7 +307,8 @@ public sealed class MitaSampler
                 // The gate is checked after the validity checks, so an inactive or non-finite
                 // entry does not use up its slot. Example: a send at t=3.00 allows the next one at
                 // t=3.10.
-                if (Time.unscaledTime < entry.NextSendTime)
+                MitaEvent[] entryEvents = FilterEvents(pendingEvents, path);
+                if (Time.unscaledTime < entry.NextSendTime && entryEvents.Length == 0)
                 {
                     continue;
                 }
@@ -320,7 +320,7 @@ public sealed class MitaSampler
                 }
 
                 MitaState state = CreateState(path, entry, true);
-                state.events = isHost ? FilterEvents(pendingEvents, path) : new MitaEvent[0];
+                state.events = isHost ? entryEvents : new MitaEvent[0];
                 rpcDispatcher.SendMitaState(state);
 
                 // At most one heartbeat log per entry every 5 s.
