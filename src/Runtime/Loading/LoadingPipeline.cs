@@ -129,8 +129,8 @@ public sealed class LoadingPipeline
 
     /// <summary>
     /// Lets a client catch up to the host's stage. It stops at the first stage it cannot finish
-    /// locally: an await stage the local client has not acked, or an ordinary stage that is not
-    /// finished.
+    /// locally: an await stage the local client has not acked or that waits out its minimum time,
+    /// or an ordinary stage that is not finished.
     /// </summary>
     public void AdvanceToHostStage(int hostStageIndex)
     {
@@ -148,12 +148,12 @@ public sealed class LoadingPipeline
                 {
                     return;
                 }
+                int awaitIndex = _currentIndex;
                 serverStage.RequestServerFinish();
-                if (_currentIndex < hostStageIndex)
+                if (_currentIndex == awaitIndex)
                 {
                     return;
                 }
-                stage.FinishFromServer();
                 continue;
             }
             if (!stage.IsFinished)
