@@ -607,7 +607,7 @@ namespace MiSideMultiplayer.Runtime.Loading
 
         private static string SafeTypeName(Component c)
         {
-            try { return c.GetType().Name; }
+            try { return c.GetIl2CppType().Name; }
             catch { return "<unknown>"; }
         }
 

@@ -18,6 +18,9 @@ namespace Il2CppSystem
         }
 
         public virtual string ToString(string format) => ToString();
+
+        /// <summary>The IL2CPP type of the object itself, not of the wrapper that holds it.</summary>
+        public Type GetIl2CppType() => Type.Wrap(Owner.GetType());
     }
 
     public class Type : Object
