@@ -62,9 +62,9 @@ namespace MiSideMultiplayer.Runtime.Menu
                 if (menuRoot == null)
                 {
                     DiagnosticLog.Warning("MultiplayerAuthorMenu: menu has no RectTransform.");
-                    // Returns here skip the BACK step below; only a thrown exception falls through
-                    // to it.
-                    return page;
+                    // Jumps here skip the remaining content steps but still reach the BACK step
+                    // below.
+                    goto BuildBackOption;
                 }
 
                 // Clone the vanilla Scroll View into the page's own hierarchy.
@@ -73,7 +73,7 @@ namespace MiSideMultiplayer.Runtime.Menu
                 if (contentArea == null)
                 {
                     DiagnosticLog.Warning("MultiplayerAuthorMenu: could not clone scroll view.");
-                    return page;
+                    goto BuildBackOption;
                 }
 
                 // Fade the page in/out on navigation. Attached BEFORE BACK is
@@ -84,7 +84,7 @@ namespace MiSideMultiplayer.Runtime.Menu
                 if (content == null)
                 {
                     DiagnosticLog.Warning("MultiplayerAuthorMenu: clone has no Content.");
-                    return page;
+                    goto BuildBackOption;
                 }
 
                 // Must run before BuildSection: the credits section is added under this same
@@ -97,7 +97,7 @@ namespace MiSideMultiplayer.Runtime.Menu
                 if (section == null)
                 {
                     DiagnosticLog.Warning("MultiplayerAuthorMenu: CreditsBuilder.BuildSection returned null.");
-                    return page;
+                    goto BuildBackOption;
                 }
 
                 // The padding is added to Content only, so the scroll can travel 40 units past the
@@ -122,6 +122,7 @@ namespace MiSideMultiplayer.Runtime.Menu
                 DiagnosticLog.Warning("MultiplayerAuthorMenu: build threw: " + ex);
             }
 
+            BuildBackOption:
             if (backTarget != null)
             {
                 try
