@@ -329,14 +329,24 @@ namespace MiSideMultiplayer.Runtime.Menu
 
             try
             {
-                // Escape, like Enter and Space, reports the primary result, which is Yes in the
-                // Yes/No layouts.
+                // Enter and Space report the primary result, which is Yes in the Yes/No layouts.
+                // Escape reports Cancel or No in those layouts, and OK otherwise.
                 if (Input.GetKeyDown(KeyCode.Return)
                     || Input.GetKeyDown(KeyCode.KeypadEnter)
-                    || Input.GetKeyDown(KeyCode.Space)
-                    || Input.GetKeyDown(KeyCode.Escape))
+                    || Input.GetKeyDown(KeyCode.Space))
                 {
                     Fire(_primaryResult);
+                    return;
+                }
+
+                if (Input.GetKeyDown(KeyCode.Escape))
+                {
+                    if (_primaryResult != ErrorWindowResult.Yes)
+                        Fire(_primaryResult);
+                    else if (HasLiveOption(_btnTertiary) && _btnTertiary.OptionObject.activeSelf)
+                        Fire(ErrorWindowResult.Cancel);
+                    else
+                        Fire(ErrorWindowResult.No);
                     return;
                 }
 
