@@ -104,6 +104,11 @@ namespace MiSideMultiplayer.Tests
                 Flows.HostPublic(ann);
                 Assert.Contains(QBRelayFailover.GetName(own) + " did not answer; trying the next relay", ann.Log);
                 Assert.Contains("RpcDispatcher: ready on 127.0.0.1:" + QBRelayFailover.GetPort(own + 1), ann.Log);
+
+                // The lobby list passes over the relay that is down and still shows Ann's game.
+                using Player bob = Flows.LoggedIn("Bob");
+                bob.Send("click PLAY", "click PUBLIC LOBBY");
+                bob.WaitForPage("Ann's Game", 90);
             }
             finally
             {

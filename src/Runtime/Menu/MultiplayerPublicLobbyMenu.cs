@@ -253,16 +253,18 @@ namespace MiSideMultiplayer.Runtime.Menu
                 DiagnosticLog.Warning("MultiplayerPublicLobbyMenu: transport disconnected while listing; retrying.");
             }
 
-            // When no transport arrives in time, the whole scan is dropped rather than advanced.
-            // No rows are rendered, and the page stays empty until the next refresh.
+            // When no transport arrives in time, the requested endpoint counts as visited and the
+            // scan moves to the next endpoint, or renders whatever was collected.
             if (_transportRequested && !_transportUp
                 && UnityEngine.Time.unscaledTime - _transportRequestedAt > TransportTimeoutSeconds)
             {
                 DiagnosticLog.Warning("MultiplayerPublicLobbyMenu: transport never came up within " + TransportTimeoutSeconds.ToString() + "s.");
                 _transportRequested = false;
-                _directoryScanActive = false;
                 _refreshRequested = false;
-                MultiplayerConnectingOverlay.SetLobbyScanVisible(false);
+                if (_requestedDirectoryEndpointIndex >= 0)
+                    _visitedDirectoryEndpoints.Add(_requestedDirectoryEndpointIndex);
+                _requestedDirectoryEndpointIndex = -1;
+                ContinueDirectoryScan();
             }
 
             // On a list timeout, both the connected and the requested endpoint count as visited,
