@@ -105,16 +105,16 @@ internal static class SceneLoadTrace
             harmony,
             typeof(BlackScreen),
             "NextLevel",
-            null,
-            "BlackScreenNextLevelPrefix");
+            "BlackScreenNextLevelPrefix",
+            null);
 
         // A postfix on Start sees the fields that Start has just set up.
         PatchLifecycle(
             harmony,
             typeof(SceneLoading),
             "Start",
-            "SceneLoadingStartPostfix",
-            null);
+            null,
+            "SceneLoadingStartPostfix");
 
         PatchLifecycle(
             harmony,
