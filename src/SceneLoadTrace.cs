@@ -84,7 +84,7 @@ internal static class SceneLoadTrace
             return;
         }
         _initialized = true;
-        DiagnosticLog.Info("SceneLoadTrace v4: initializing.");
+        DiagnosticLog.Info("SceneLoadTrace " + Version + ": initializing.");
 
         // Read-only reflection dumps.
         DumpType(typeof(SceneLoading), "SceneLoading");
@@ -124,7 +124,7 @@ internal static class SceneLoadTrace
             "SceneLoadingUpdatePostfix");
 
         DiagnosticLog.Info(
-            "SceneLoadTrace v4: initialization complete. If you do not see this line, the DLL is stale.");
+            "SceneLoadTrace " + Version + ": initialization complete. If you do not see this line, the DLL is stale.");
     }
 
     // Advances the snapshot probe queue. Re-reads the ACTIVE scene each time a probe
@@ -275,7 +275,7 @@ internal static class SceneLoadTrace
             SceneManager.sceneLoaded += _sceneLoadedHandler;
             SceneManager.sceneUnloaded += _sceneUnloadedHandler;
             SceneManager.activeSceneChanged += _activeSceneChangedHandler;
-            DiagnosticLog.Info("SceneLoadTrace v4: SceneManager events subscribed.");
+            DiagnosticLog.Info("SceneLoadTrace " + Version + ": SceneManager events subscribed.");
         }
         catch (Exception exception)
         {
@@ -310,7 +310,7 @@ internal static class SceneLoadTrace
             if (original == null)
             {
                 DiagnosticLog.Info(
-                    "SceneLoadTrace v4: " + type.Name + "." + originalName + "() not found; patch skipped.");
+                    "SceneLoadTrace " + Version + ": " + type.Name + "." + originalName + "() not found; patch skipped.");
                 return;
             }
             // Handlers are found by name as non-public static members of this class. Renaming one,
@@ -327,7 +327,7 @@ internal static class SceneLoadTrace
                     BindingFlags.Static | BindingFlags.NonPublic));
             harmony.Patch(original, prefix: prefix, postfix: postfix);
             DiagnosticLog.Info(
-                "SceneLoadTrace v4: patched " + type.Name + "." + originalName + "() " +
+                "SceneLoadTrace " + Version + ": patched " + type.Name + "." + originalName + "() " +
                 "(prefix=" + (prefix != null) + ", postfix=" + (postfix != null) + ").");
         }
         catch (Exception exception)
