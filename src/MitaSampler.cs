@@ -444,7 +444,7 @@ public sealed class MitaSampler
     {
         if (all == null || all.Length == 0)
         {
-            return new MitaEvent[0];
+            return System.Array.Empty<MitaEvent>();
         }
 
         List<MitaEvent> list = null;
@@ -461,7 +461,7 @@ public sealed class MitaSampler
             }
         }
 
-        return list != null ? list.ToArray() : new MitaEvent[0];
+        return list != null ? list.ToArray() : System.Array.Empty<MitaEvent>();
     }
 
 
