@@ -203,8 +203,7 @@ namespace MiSideMultiplayer
                 ordered.Add(playerId);
             }
 
-            // Locally known players come first in the host roster's order,
-            // followed by any locally known players the roster does not list.
+            // Only locally known players that the host roster lists, in its order.
             if (_hasSnapshot && string.Equals(sceneName, _snapshotScene, StringComparison.Ordinal))
             {
                 List<string> authoritative = new List<string>(ordered.Count);
@@ -215,10 +214,6 @@ namespace MiSideMultiplayer
                     string playerId = _snapshotPlayerIds[i];
                     if (string.IsNullOrWhiteSpace(playerId) || !locallyKnown.Contains(playerId) || !roster.Add(playerId)) continue;
                     authoritative.Add(playerId);
-                }
-                for (int i = 0; i < ordered.Count; i++)
-                {
-                    if (roster.Add(ordered[i])) authoritative.Add(ordered[i]);
                 }
                 return authoritative;
             }
