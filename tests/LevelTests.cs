@@ -91,6 +91,15 @@ namespace MiSideMultiplayer.Tests
             _ann.Send("call Mita MitaPerson.AiWalkToTarget GameController/Player null");
             _ann.WaitFor("redirected walk from Ann \\(local\\) to Bob \\(puppet\\)");
             Flows.Eventually(() => Distance(Where(_ann, "Mita"), 0f, 2f) < 1.5f, "Mita beside Bob");
+
+            // A player turned away from the game in progress is no participant the Mita waits for.
+            using Player carol = Flows.LoggedIn("Carol");
+            carol.Send("click PLAY", "click PUBLIC LOBBY");
+            carol.WaitForPage("Ann's Game", 30);
+            carol.Send("click Ann's Game");
+            carol.WaitForPage("A game is in progress.");
+            _ann.WaitFor("removed player '" + IdOf(carol) + "'");
+            Assert.DoesNotContain("participant '" + IdOf(carol) + "'", _ann.Log);
         }
 
         private static string Where(Player p, string path) => Regex.Match(p.Print("where " + path), @"at \(.*?\)").Value;
